@@ -65,7 +65,7 @@ namespace RalveTix
         {
             // The marquee is reconfigured even when the text is unchanged, so motion preferences
             // apply at once. When clearing, the old text is left in place so it can fade out.
-            value = value ?? ""; message.Configure(!p.ReduceMotion && value.Length > 0, p.TextScrollSpeed, canHover: true); if (shown == value) return; shown = value; int token = ++version; bool active = value.Length > 0; message.Visibility = Visibility.Visible; if (active) message.Text = value;
+            value = value ?? ""; message.Configure(!p.ReduceMotion && value.Length > 0, p.TextScrollSpeed, center: true); if (shown == value) return; shown = value; int token = ++version; bool active = value.Length > 0; message.Visibility = Visibility.Visible; if (active) message.Text = value;
             bool move = allowAnimation && !p.ReduceMotion;
             if (!move)
             {
@@ -84,7 +84,7 @@ namespace RalveTix
             if (active) { messageShift.BeginAnimation(TranslateTransform.YProperty, null); messageShift.Y = 16; }
             DoubleAnimation in1 = new DoubleAnimation(active ? 0 : -12, duration) { EasingFunction = ease };
             Timeline.SetDesiredFrameRate(in1, 60);
-            in1.Completed += delegate { if (token != version) return; Transitioning = false; if (!active) { message.Visibility = Visibility.Hidden; message.Configure(false, p.TextScrollSpeed, canHover: true); } };
+            in1.Completed += delegate { if (token != version) return; Transitioning = false; if (!active) { message.Visibility = Visibility.Hidden; message.Configure(false, p.TextScrollSpeed, center: true); } };
             messageShift.BeginAnimation(TranslateTransform.YProperty, in1);
         }
     }

@@ -30,7 +30,7 @@ namespace RalveTix {
    string zip=Path.Combine(folder,"release.zip"); ZipFile.CreateFromDirectory(source,zip,CompressionLevel.Optimal,false);
    // Hash and size come from the real zip, making this a valid manifest that later steps alter one
    // field at a time.
-   var release=new ReleaseInfo{version="1.5.1",url="https://downloads.example/downloads/RalveTix-v1.5.1-update.zip",sha256=UpdateEngine.Hash(zip),size=new FileInfo(zip).Length,notes="Local update test"};
+   var release=new ReleaseInfo{version="1.5.1",url="https://updates.example/downloads/RalveTix-v1.5.1-update.zip",sha256=UpdateEngine.Hash(zip),size=new FileInfo(zip).Length,notes="Local update test"};
    var serializer=new JavaScriptSerializer();
    var parsed=UpdateEngine.Parse(serializer.Serialize(release));
    // The same version must not count as newer, while 9.0.0 against 1.5.1 must.
@@ -38,7 +38,7 @@ namespace RalveTix {
    // Keeps the accepted URL so it can be restored after the foreign-host and plain-HTTP cases.
    string good=release.url; release.url="https://other.example/downloads/update.zip";
    Reject(()=>UpdateEngine.Parse(serializer.Serialize(release)),"Foreign update origin accepted");
-   release.url="http://downloads.example/downloads/update.zip";
+   release.url="http://updates.example/downloads/update.zip";
    Reject(()=>UpdateEngine.Parse(serializer.Serialize(release)),"HTTP update accepted");
    release.url=good;
    report.Add("PASS: update manifest validates versions, HTTPS origin, checksum and length.");
