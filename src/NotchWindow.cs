@@ -108,7 +108,7 @@ namespace RalveTix
                 placed = Native.PositionedBounds(Display.Bounds, (int)Math.Round(Width * dpi), (int)Math.Round(Height * dpi), P.Offset, P.TopGap, dpi);
                 Native.Place(this, placed);
             }
-            UpdateLayout();
+            UpdateLayout(); UpdateObstacles();
         }
         /// <summary>
         /// Sets the compact text and the closed size. The caption and notice keep equal margins on
