@@ -191,8 +191,10 @@ namespace RalveTix
             refreshers[index]();
         }
         static TextBlock Big(string text, double size) { var t = UI.Text(text, size); t.FontWeight = FontWeights.Bold; t.HorizontalAlignment = HorizontalAlignment.Center; return t; }
-        static StackPanel Centered(params UIElement[] items) { var s = UI.Stack(); s.VerticalAlignment = VerticalAlignment.Center; s.HorizontalAlignment = HorizontalAlignment.Center; foreach (var e in items) s.Children.Add(e); return s; }
-        static StackPanel Buttons(params UIElement[] items) { var s = UI.Stack(true); s.HorizontalAlignment = HorizontalAlignment.Center; s.Margin = new Thickness(0, 12, 0, 0); foreach (var e in items) s.Children.Add(e); return s; }
+        /// <summary>
+        /// A centred column of a panel's parts, or a centred row of its buttons set off above.
+        /// </summary>
+        static StackPanel Group(bool row, params UIElement[] items) { var s = UI.Stack(row); s.VerticalAlignment = VerticalAlignment.Center; s.HorizontalAlignment = HorizontalAlignment.Center; if (row) s.Margin = new Thickness(0, 12, 0, 0); foreach (var e in items) s.Children.Add(e); return s; }
         static string Span(TimeSpan t) { return (int)t.TotalMinutes + ":" + t.Seconds.ToString("00"); }
         static Grid Rows(UIElement top, UIElement rest) { var g = new Grid(); g.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); g.RowDefinitions.Add(new RowDefinition()); g.Children.Add(top); Grid.SetRow(rest, 1); g.Children.Add(rest); return g; }
         static ScrollViewer Scroll(UIElement content) { return new ScrollViewer { Content = content, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Margin = new Thickness(0, 8, 0, 0) }; }
@@ -213,7 +215,7 @@ namespace RalveTix
             var play = UI.Icon("\uE768", L.T("Putar / jeda", "Play / pause"), () => media.Control("play"));
             var info = UI.Stack(); info.VerticalAlignment = VerticalAlignment.Center; info.Margin = new Thickness(20, 0, 0, 0);
             info.Children.Add(title); info.Children.Add(artist); info.Children.Add(seek); info.Children.Add(UI.Row(elapsed, total));
-            info.Children.Add(Buttons(UI.Icon("\uE892", L.T("Sebelumnya", "Previous"), () => media.Control("prev")), play, UI.Icon("\uE893", L.T("Berikutnya", "Next"), () => media.Control("next"))));
+            info.Children.Add(Group(true, UI.Icon("\uE892", L.T("Sebelumnya", "Previous"), () => media.Control("prev")), play, UI.Icon("\uE893", L.T("Berikutnya", "Next"), () => media.Control("next"))));
             var view = new Grid(); view.ColumnDefinitions.Add(new ColumnDefinition { Width = GridLength.Auto }); view.ColumnDefinitions.Add(new ColumnDefinition());
             view.Children.Add(frame); Grid.SetColumn(info, 1); view.Children.Add(info);
             refresh = () =>
@@ -227,8 +229,8 @@ namespace RalveTix
         FrameworkElement FocusPage(out Action refresh)
         {
             var focus = app.Focus; var time = Big("", 54); var mode = UI.Text("", 12.5, UI.Muted); mode.HorizontalAlignment = HorizontalAlignment.Center;
-            Button toggle = null; toggle = UI.Button("", () => { focus.Toggle(); refreshers[1](); }, true);
-            var view = Centered(mode, time, Buttons(toggle, UI.Button(L.T("Ulang fokus", "Reset focus"), () => { focus.Reset(P.FocusMinutes, false); refreshers[1](); }), UI.Button(L.T("Istirahat", "Take a break"), () => { focus.Reset(P.BreakMinutes, true); refreshers[1](); })));
+            var toggle = UI.Button("", () => { focus.Toggle(); refreshers[1](); }, true);
+            var view = Group(false, mode, time, Group(true, toggle, UI.Button(L.T("Ulang fokus", "Reset focus"), () => { focus.Reset(P.FocusMinutes, false); refreshers[1](); }), UI.Button(L.T("Istirahat", "Take a break"), () => { focus.Reset(P.BreakMinutes, true); refreshers[1](); })));
             refresh = () => { time.Text = Span(focus.Left); mode.Text = focus.IsBreak ? L.T("Istirahat", "Break") : L.T("Fokus", "Focus"); toggle.Content = focus.Running ? L.T("Jeda", "Pause") : L.T("Mulai", "Start"); };
             return view;
         }
@@ -238,7 +240,7 @@ namespace RalveTix
             var fill = new Border { Background = UI.Blue, CornerRadius = new CornerRadius(3), HorizontalAlignment = HorizontalAlignment.Left };
             var track = new Border { Background = NotchVisuals.ColorBrush(0x2A2A31), CornerRadius = new CornerRadius(3), Width = 320, Height = 6, Margin = new Thickness(0, 10, 0, 0), Child = fill };
             var drink = UI.Button("", () => app.Store.Drink(), true);
-            var view = Centered(amount, goal, track, Buttons(drink));
+            var view = Group(false, amount, goal, track, Group(true, drink));
             refresh = () =>
             {
                 int water = app.Store.TodayWater; amount.Text = water + " ml"; goal.Text = L.T("dari target ", "of your daily ") + P.DailyGoal + L.T(" ml hari ini", " ml goal");
@@ -313,21 +315,18 @@ namespace RalveTix
         FrameworkElement SystemPage(out Action refresh)
         {
             var badge = new BatteryBadge { HorizontalAlignment = HorizontalAlignment.Right }; var power = UI.Text("", 12.5); var volume = UI.Text("", 12.5); var keyboard = UI.Text("", 12.5); var caps = UI.Text("", 12.5);
-            var sound = UI.Button("", () => { app.Audio.ToggleMute(); refreshers[5](); });
             var powerRow = UI.Stack(true); powerRow.Children.Add(power); powerRow.Children.Add(badge);
             var view = UI.Stack();
             view.Children.Add(UI.Row(UI.Text(L.T("Baterai", "Battery"), 12.5, UI.Muted), powerRow));
-            var soundRow = UI.Stack(true); soundRow.Children.Add(volume); soundRow.Children.Add(sound);
-            view.Children.Add(UI.Row(UI.Text("Volume", 12.5, UI.Muted), soundRow));
+            view.Children.Add(UI.Row(UI.Text("Volume", 12.5, UI.Muted), volume));
             view.Children.Add(UI.Row(UI.Text(L.T("Tata letak keyboard", "Keyboard layout"), 12.5, UI.Muted), keyboard));
             view.Children.Add(UI.Row(UI.Text("Caps Lock", 12.5, UI.Muted), caps));
-            view.Children.Add(Buttons(UI.Button(L.T("Akses belakang", "Access behind"), app.ToggleBehindAccess), UI.Button(L.T("Pengaturan", "Settings"), app.ShowSettings)));
+            view.Children.Add(Group(true, UI.Button(L.T("Akses belakang", "Access behind"), app.ToggleBehindAccess), UI.Button(L.T("Pengaturan", "Settings"), app.ShowSettings)));
             refresh = () =>
             {
                 var status = Native.Power(); bool present = BatteryBadge.IsAvailable(status, true); badge.Update(status, true, true);
                 power.Text = !present ? L.T("Tidak ada baterai", "No battery") : status.AC == 1 ? L.T("Mengisi daya", "Charging") : L.T("Memakai baterai", "On battery");
-                float level = app.Audio.Volume; volume.Text = level < 0 ? L.T("Tidak ada perangkat", "No device") : Math.Round(level * 100) + "%";
-                sound.IsEnabled = app.Audio.Available; sound.Content = app.Audio.Muted ? L.T("Bersuara", "Unmute") : L.T("Bisukan", "Mute");
+                float level = app.Audio.Volume; volume.Text = level < 0 ? L.T("Tidak ada perangkat", "No device") : Math.Round(level * 100) + "%" + (app.Audio.Muted ? L.T(" · dibisukan", " · muted") : "");
                 keyboard.Text = Native.Language(); caps.Text = (Native.GetKeyState(0x14) & 1) != 0 ? L.T("Aktif", "On") : L.T("Nonaktif", "Off");
             };
             return view;
@@ -335,12 +334,12 @@ namespace RalveTix
         FrameworkElement LyricsPage(out Action refresh)
         {
             var media = app.Media;
-            var off = Centered(Big(L.T("Lirik online nonaktif", "Online lyrics are off"), 17), UI.Text(L.T("Lirik dicari di LRCLIB dari judul dan artis lagu.", "Lyrics are looked up on LRCLIB by title and artist."), 11.5, UI.Muted),
-                Buttons(UI.Button(L.T("Aktifkan lirik", "Turn on lyrics"), async () => { app.UpdatePreferences(p => p.LyricsEnabled = true); await media.EnableLyrics(); }, true)));
+            var off = Group(false, Big(L.T("Lirik online nonaktif", "Online lyrics are off"), 17), UI.Text(L.T("Lirik dicari di LRCLIB dari judul dan artis lagu.", "Lyrics are looked up on LRCLIB by title and artist."), 11.5, UI.Muted),
+                Group(true, UI.Button(L.T("Aktifkan lirik", "Turn on lyrics"), async () => { app.UpdatePreferences(p => p.LyricsEnabled = true); await media.EnableLyrics(); }, true)));
             var status = UI.Text("", 11, UI.Muted); var line = Big("", 20); var next = UI.Text("", 13, UI.Muted); next.HorizontalAlignment = HorizontalAlignment.Center;
             line.TextWrapping = TextWrapping.Wrap; line.TextAlignment = TextAlignment.Center; line.MaxHeight = 84;
             var plain = UI.Text("", 12.5); plain.TextWrapping = TextWrapping.Wrap; var plainScroll = Scroll(plain);
-            var synced = Centered(line, next); var content = new Grid(); content.Children.Add(synced); content.Children.Add(plainScroll);
+            var synced = Group(false, line, next); var content = new Grid(); content.Children.Add(synced); content.Children.Add(plainScroll);
             var on = Rows(status, content); var view = new Grid(); view.Children.Add(off); view.Children.Add(on);
             refresh = () =>
             {
@@ -355,7 +354,7 @@ namespace RalveTix
         {
             var time = Big("", 64); var date = UI.Text("", 14, UI.Muted); date.HorizontalAlignment = HorizontalAlignment.Center;
             refresh = () => { time.Text = DateTime.Now.ToString("HH:mm:ss", L.Culture); date.Text = DateTime.Now.ToString("dddd, d MMMM yyyy", L.Culture); };
-            return Centered(time, date);
+            return Group(false, time, date);
         }
 
         /// <summary>
@@ -376,8 +375,8 @@ namespace RalveTix
         /// </summary>
         public void PreferencesChanged(bool languageChanged, bool compactModeChanged)
         {
-            if (languageChanged) { openContent.Children.Remove(header); BuildHeader(); pageHost.Child = null; pages = new FrameworkElement[8]; refreshers = new Action[8]; if (open) ShowPage(page); }
-            Reposition(); if (open) refreshers[page]();
+            if (languageChanged) { openContent.Children.Remove(header); BuildHeader(); pageHost.Child = null; pages = new FrameworkElement[8]; refreshers = new Action[8]; }
+            Reposition(); if (open) ShowPage(page);
         }
         public bool CanShowCustomMessage { get { return !open && !P.Minimal && !toasting && !app.Focus.Running && IsVisible; } }
         public void RefreshCaption() { caption.Show(app.Messages.Current, P, IsVisible); }
