@@ -128,6 +128,8 @@ namespace RalveTix
                 version++;
                 Title = L.T("Belum ada musik", "No music playing");
                 Artist = L.T("Putar Spotify, YouTube, atau pemutar musik", "Play Spotify, YouTube, or your music player");
+                Album = "";
+                LyricsStatus = "";
                 Playing = false;
                 Artwork = null;
                 Lyrics.Clear();
@@ -175,7 +177,9 @@ namespace RalveTix
                 PlainLyrics = "";
                 LyricsStatus = "";
                 RefreshPlayback();
-                if(props.Thumbnail != null) {
+                // An unreadable thumbnail is logged and leaves no artwork; the track and its lyrics
+                // still load.
+                if(props.Thumbnail != null) try {
                     using(var stream = await Await(props.Thumbnail.OpenReadAsync())) {
                         // At most 4 MiB is read. A 6 MiB thumbnail would load only its first
                         // 4,194,304 bytes, and the cap also keeps the cast to uint in range.
@@ -202,6 +206,9 @@ namespace RalveTix
                             }
                         }
                     }
+                }
+                catch(Exception ex) {
+                    AppHost.Current.Store.Log(ex);
                 }
                 Raise();
                 // Lyrics are fetched only when the setting is on. EnableLyrics can fetch them

@@ -92,7 +92,7 @@ namespace RalveTix
                 w.Collapse();
                 for(int i=0;i<7;i++){w.CaptureMotionFrame(Path.Combine(dir,"closing-"+i+".png"));await Task.Delay(45);}
                 await Task.Delay(150);
-                var timestamps=new List<double>(); var clock=Stopwatch.StartNew(); double last=-1; TimeSpan renderingTime=TimeSpan.MinValue; int boundsChecks=0;
+                var timestamps=new List<double>(); var clock=Stopwatch.StartNew(); double last=-1; TimeSpan renderingTime=TimeSpan.MinValue; int boundsChecks=0; bool moved=false;
                 // Rendering can fire more than once for the same frame, so repeated RenderingTime
                 // values are skipped. An interval is recorded only while a transition is active
                 // and a previous frame exists. last is updated on every frame, so the first
@@ -102,8 +102,9 @@ namespace RalveTix
                     if(w.TransitionActive&&last>=0)timestamps.Add(now-last);
                     last=now;
                     GetWindowRect(new WindowInteropHelper(w).Handle,out Native.RECT current);
+                    // Noted here and thrown once the handler is removed: a throw here escapes the try.
                     if(current.Left!=original.Left||current.Top!=original.Top||current.Right!=original.Right||current.Bottom!=original.Bottom)
-                        throw new Exception("Native window resized or moved during hover");
+                        moved=true;
                     boundsChecks++;};
                 CompositionTarget.Rendering+=handler;
                 // Ten cycles, each holding 380 ms expanded and 340 ms collapsed.
@@ -116,6 +117,7 @@ namespace RalveTix
                 // handler is set to null so the finally block does not unsubscribe it a second
                 // time.
                 await Task.Delay(340); CompositionTarget.Rendering-=handler; handler=null;
+                if(moved)throw new Exception("Native window resized or moved during hover");
                 if(w.NativeResizeCount!=resizeBefore)throw new Exception("Hover caused native window resize");
                 if(w.PageBuildCount!=buildBefore)throw new Exception("Hover rebuilt retained page");
                 if(timestamps.Count<20)throw new Exception("Insufficient compositor samples");

@@ -282,10 +282,12 @@ namespace RalveTix {
       System.Windows.Forms.ToolStripMenuItem item = new System.Windows.Forms.ToolStripMenuItem(text) { Checked = isChecked, CheckOnClick = false };
       item.Click += (s, e) => action(); return item;
     }
+    // One title font for every opening: disposing the old items does not dispose their fonts.
+    static readonly System.Drawing.Font TitleFont = new System.Drawing.Font("Segoe UI", 9.5f, System.Drawing.FontStyle.Bold);
     static void Populate(System.Windows.Forms.ContextMenuStrip menu, AppHost app) {
       // Read once, so every label and check below reflects this single snapshot.
       Preferences s = app.Store.Data.Settings;
-      System.Windows.Forms.ToolStripMenuItem title = new System.Windows.Forms.ToolStripMenuItem("RalveTix  1.5.1") { Enabled = false, Font = new System.Drawing.Font("Segoe UI", 9.5f, System.Drawing.FontStyle.Bold) };
+      System.Windows.Forms.ToolStripMenuItem title = new System.Windows.Forms.ToolStripMenuItem("RalveTix  1.5.1") { Enabled = false, Font = TitleFont };
       menu.Items.Add(title);
       menu.Items.Add(new System.Windows.Forms.ToolStripSeparator());
       // While hiding is active the item offers to show the notch. Otherwise its label includes the
