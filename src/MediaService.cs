@@ -84,7 +84,7 @@ namespace RalveTix
                 }
                 finally {
                     try {
-                        ((IAsyncInfo) o).Close();
+                        o.Close();
                     }
                     catch {}
                 }

@@ -402,7 +402,7 @@ namespace RalveTix
         void UpdateObstacles()
         {
             if (visuals.ActualWidth < 1) return;
-            var glyphs = (FrameworkElement)clock.Children[0]; bool closed = !open && !Thin;
+            var glyphs = clock.Children[0]; bool closed = !open && !Thin;
             visuals.SetObstacles(closed && glyphs.IsVisible && clock.Text.Length > 0 ? glyphs.TransformToVisual(visuals).TransformBounds(new Rect(glyphs.RenderSize)) : Rect.Empty,
                 closed && battery.IsVisible ? battery.TransformToVisual(visuals).TransformBounds(new Rect(battery.RenderSize)) : Rect.Empty);
         }

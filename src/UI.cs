@@ -258,10 +258,10 @@ namespace RalveTix {
     public static System.Windows.Forms.ContextMenuStrip Create(AppHost app) {
       System.Windows.Forms.ContextMenuStrip menu = new System.Windows.Forms.ContextMenuStrip { Font = new System.Drawing.Font("Segoe UI", 9.5f), ForeColor = System.Drawing.Color.FromArgb(242, 242, 246), BackColor = System.Drawing.Color.FromArgb(25, 25, 29), ShowImageMargin = false, ShowCheckMargin = true, Renderer = new System.Windows.Forms.ToolStripProfessionalRenderer(new DarkColors()) };
       Populate(menu, app);
-      Style(menu, (System.Windows.Forms.ToolStripRenderer)menu.Renderer);
+      Style(menu, menu.Renderer);
       // Clear does not dispose the removed items, so they are disposed first. The snapshot array
       // is needed because disposing an item can change the collection during the loop.
-      menu.Opening += (s, e) => { foreach (System.Windows.Forms.ToolStripItem old in menu.Items.Cast<System.Windows.Forms.ToolStripItem>().ToArray()) old.Dispose(); menu.Items.Clear(); Populate(menu, app); Style(menu, (System.Windows.Forms.ToolStripRenderer)menu.Renderer); };
+      menu.Opening += (s, e) => { foreach (System.Windows.Forms.ToolStripItem old in menu.Items.Cast<System.Windows.Forms.ToolStripItem>().ToArray()) old.Dispose(); menu.Items.Clear(); Populate(menu, app); Style(menu, menu.Renderer); };
       return menu;
     }
     /// <summary>
