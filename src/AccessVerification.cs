@@ -66,9 +66,8 @@ static class AccessVerification
                 else
                 {
                     Check(first != 0, "No test shortcut available. Native error=" + shortcut.LastNativeError);
-                    var firstKey = first;
                     int second2 = 0;
-                    foreach (var candidate in candidates.Where(x => x != firstKey))
+                    foreach (var candidate in candidates.Where(x => x != first))
                         if (second.TryConfigure(true, 7, candidate, out _)) { second2 = candidate; break; }
                     Check(second2 != 0, "No second test shortcut available");
                     // Moving onto the key the other service holds must fail with a message.

@@ -62,9 +62,9 @@ internal sealed class AppHost {
   // per-process name so they can't catch the real instance's signal. The wait repeats
   // (executeOnlyOnce false), and its callback runs on a thread-pool thread, which is why it goes
   // through UI.
-  showEvent=new EventWaitHandle(false,EventResetMode.AutoReset,Testing?"Local\\RalveTix.Test.Show."+Process.GetCurrentProcess().Id:"Local\\RalveTix.Show"); RegisteredWaitHandle wait=null; wait=ThreadPool.RegisterWaitForSingleObject(showEvent,(o,t)=>UI(ShowSettings),null,Timeout.Infinite,false);registeredWait=wait;
+  showEvent=new EventWaitHandle(false,EventResetMode.AutoReset,Testing?"Local\\RalveTix.Test.Show."+Process.GetCurrentProcess().Id:"Local\\RalveTix.Show"); registeredWait=ThreadPool.RegisterWaitForSingleObject(showEvent,(o,t)=>UI(ShowSettings),null,Timeout.Infinite,false);
   // The exit wait is registered for a single signal, because Exit runs only once.
-  exitEvent=new EventWaitHandle(false,EventResetMode.AutoReset,Testing?"Local\\RalveTix.Test.Exit."+Process.GetCurrentProcess().Id:"Local\\RalveTix.Exit"); RegisteredWaitHandle exit=null; exit=ThreadPool.RegisterWaitForSingleObject(exitEvent,(o,t)=>UI(Exit),null,Timeout.Infinite,true);exitWait=exit;
+  exitEvent=new EventWaitHandle(false,EventResetMode.AutoReset,Testing?"Local\\RalveTix.Test.Exit."+Process.GetCurrentProcess().Id:"Local\\RalveTix.Exit"); exitWait=ThreadPool.RegisterWaitForSingleObject(exitEvent,(o,t)=>UI(Exit),null,Timeout.Infinite,true);
   Messages.Configure(Store.Data.Settings,DateTime.UtcNow);
   if(!Testing) StartShortcut();
   // Windows are built before the display, network and power handlers are attached.

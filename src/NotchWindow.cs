@@ -266,9 +266,9 @@ namespace RalveTix
             refresh = () =>
             {
                 list.Children.Clear();
-                foreach (var entry in store.Data.Shelf.ToArray())
+                foreach (var item in store.Data.Shelf.ToArray())
                 {
-                    var item = entry; var actions = UI.Stack(true);
+                    var actions = UI.Stack(true);
                     actions.Children.Add(UI.Icon(item.IsText ? "\uE8C8" : "\uE8E5", item.IsText ? L.T("Salin teks", "Copy text") : L.T("Buka", "Open"), () =>
                     {
                         try { if (item.IsText) { Clipboard.SetText(item.Text); Toast(L.T("Teks disalin", "Text copied")); } else Process.Start(new ProcessStartInfo(item.Path) { UseShellExecute = true }); }
@@ -300,9 +300,9 @@ namespace RalveTix
             refresh = () =>
             {
                 list.Children.Clear();
-                foreach (var entry in store.Data.Tasks.ToArray())
+                foreach (var item in store.Data.Tasks.ToArray())
                 {
-                    var item = entry; var done = new CheckBox { IsChecked = item.Done, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(4, 0, 8, 0) };
+                    var done = new CheckBox { IsChecked = item.Done, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(4, 0, 8, 0) };
                     done.Click += delegate { item.Done = done.IsChecked == true; store.Save(); };
                     var label = UI.Text(item.Text + (item.Due != DateTime.MinValue ? "  ·  " + item.Due.ToString(item.Due.Date == DateTime.Today ? "HH:mm" : "d MMM HH:mm", L.Culture) : ""), 12.5, item.Done ? UI.Muted : UI.White);
                     if (item.Done) label.TextDecorations = TextDecorations.Strikethrough;

@@ -617,7 +617,6 @@ namespace RalveTix
             panel.Children.Add(grid);
             foreach (string pet in VisualCatalog.Pets)
             {
-                string selected = pet;
                 var item = UI.Stack(false);
                 item.HorizontalAlignment = HorizontalAlignment.Center;
                 item.Children.Add(new PetPortrait(pet));
@@ -626,7 +625,7 @@ namespace RalveTix
                 item.Children.Add(name);
                 // A pet pick rebuilds the page, which recreates the preview and the highlighted
                 // tile, unlike effect picks.
-                var button = UI.Button("", () => { app.UpdatePreferences(p => p.Pet = selected, false); Render(); });
+                var button = UI.Button("", () => { app.UpdatePreferences(p => p.Pet = pet, false); Render(); });
                 button.Content = item;
                 button.Background = P.Pet == pet ? new SolidColorBrush(Color.FromRgb(49, 41, 72)) : new SolidColorBrush(Color.FromRgb(24, 28, 36));
                 button.Padding = new Thickness(4, 5, 4, 9);
@@ -654,7 +653,6 @@ namespace RalveTix
             panel.Children.Add(grid);
             foreach (string effect in VisualCatalog.Effects)
             {
-                string chosen = effect;
                 var item = UI.Stack(false);
                 item.HorizontalAlignment = HorizontalAlignment.Center;
                 item.Children.Add(new EffectPortrait(effect));
@@ -665,7 +663,7 @@ namespace RalveTix
                 // Deliberately avoids Render: the existing buttons are restyled and the preview
                 // reconfigured, so the window Content and livePreview stay the same objects.
                 // VerifyEffectChanges checks for exactly that.
-                var button = UI.Button("", () => { app.UpdatePreferences(p => p.Effect = chosen, false); RefreshEffectSelection(); });
+                var button = UI.Button("", () => { app.UpdatePreferences(p => p.Effect = effect, false); RefreshEffectSelection(); });
                 button.Content = item;
                 button.Background = P.Effect == effect ? new SolidColorBrush(Color.FromRgb(49, 41, 72)) : new SolidColorBrush(Color.FromRgb(24, 28, 36));
                 button.Padding = new Thickness(3, 5, 3, 7);

@@ -314,7 +314,7 @@ namespace RalveTix {
       System.Windows.Forms.ToolStripMenuItem scale = new System.Windows.Forms.ToolStripMenuItem(L.T("Ukuran notch  ", "Notch size  ") + Math.Round(s.Scale * 100) + "%");
       // The check uses a 0.01 tolerance instead of exact equality, because the stored scale is a
       // double. A custom value such as 1.33 matches none of the presets, so no preset is checked.
-      foreach (int v in new[] { 80, 90, 100, 110, 125, 150 }) { int value = v; scale.DropDownItems.Add(Item(v + "%" + (v == 100 ? "  (default)" : ""), delegate { app.UpdatePreferences(p => p.Scale = value / 100.0, false); }, true, Math.Abs(s.Scale - value / 100.0) < .01)); }
+      foreach (int v in new[] { 80, 90, 100, 110, 125, 150 }) { scale.DropDownItems.Add(Item(v + "%" + (v == 100 ? "  (default)" : ""), delegate { app.UpdatePreferences(p => p.Scale = v / 100.0, false); }, true, Math.Abs(s.Scale - v / 100.0) < .01)); }
       scale.DropDownItems.Add(new System.Windows.Forms.ToolStripSeparator()); scale.DropDownItems.Add(Item(L.T("Ukuran & posisi kustom...", "Custom size & position..."), app.ShowSettings));
       menu.Items.Add(scale);
       System.Windows.Forms.ToolStripMenuItem display = new System.Windows.Forms.ToolStripMenuItem("Monitor");
