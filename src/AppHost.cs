@@ -88,7 +88,7 @@ internal sealed class AppHost {
  /// flipped. The message schedule is set up again and saved before windows react. With
  /// monitors=true the windows are rebuilt instead of notified.
  /// </summary>
- public void UpdatePreferences(Action<Preferences> change,bool monitors=false){ UI(()=>{var lang=Store.Data.Settings.Language;var compact=Store.Data.Settings.CompactMode; change(Store.Data.Settings); Messages.Configure(Store.Data.Settings,DateTime.UtcNow); Store.Save(); if(monitors)RebuildWindows(); else foreach(var w in Windows)w.PreferencesChanged(lang!=Store.Data.Settings.Language,compact!=Store.Data.Settings.CompactMode); if(tray!=null)tray.Text=L.T(L.T("RalveTix - klik kanan untuk pengaturan","RalveTix - right-click for settings"),"RalveTix - right-click for settings");}); }
+ public void UpdatePreferences(Action<Preferences> change,bool monitors=false){ UI(()=>{var lang=Store.Data.Settings.Language;var compact=Store.Data.Settings.CompactMode; change(Store.Data.Settings); Messages.Configure(Store.Data.Settings,DateTime.UtcNow); Store.Save(); if(monitors)RebuildWindows(); else foreach(var w in Windows)w.PreferencesChanged(lang!=Store.Data.Settings.Language,compact!=Store.Data.Settings.CompactMode); if(tray!=null)tray.Text=L.T("RalveTix - klik kanan untuk pengaturan","RalveTix - right-click for settings");}); }
  /// <summary>
  /// Monitor is "all", "primary" or a screen device name. A name that matches no current screen
  /// falls back to the primary screen. A window built while the hide pause is active is hidden at
