@@ -74,7 +74,7 @@ namespace RalveTix
             // A file dragged onto the closed notch opens the shelf; the drop is always a copy.
             shape.DragEnter += delegate { if (!open || page != 3) Navigate(3); };
             shape.DragOver += (s, e) => { e.Effects = DragDropEffects.Copy; e.Handled = true; };
-            shape.Drop += (s, e) => { e.Effects = DragDropEffects.Copy; Drop(e.Data); };
+            shape.Drop += (s, e) => { e.Effects = DragDropEffects.Copy; AddToShelf(e.Data); };
             root = new Grid { Width = OpenWidth, Height = OpenHeight }; root.Children.Add(shape);
             Content = root;
             toastTimer.Tick += delegate { toastTimer.Stop(); toasting = false; notice.Visibility = Visibility.Collapsed; caption.Visibility = Visibility.Visible; RefreshCompact(); Layer(); };
@@ -253,7 +253,7 @@ namespace RalveTix
         /// removing and clearing drop the entries, and a drop is always taken as a copy, so the
         /// originals are never moved or deleted.
         /// </summary>
-        void Drop(IDataObject data)
+        void AddToShelf(IDataObject data)
         {
             var store = app.Store;
             if (data.GetDataPresent(DataFormats.FileDrop)) store.AddFiles((string[])data.GetData(DataFormats.FileDrop));
