@@ -66,14 +66,14 @@ static class AccessVerification
                 else
                 {
                     Check(first != 0, "No test shortcut available. Native error=" + shortcut.LastNativeError);
-                    int second2 = 0;
+                    int secondKey = 0;
                     foreach (var candidate in candidates.Where(x => x != first))
-                        if (second.TryConfigure(true, 7, candidate, out _)) { second2 = candidate; break; }
-                    Check(second2 != 0, "No second test shortcut available");
+                        if (second.TryConfigure(true, 7, candidate, out _)) { secondKey = candidate; break; }
+                    Check(secondKey != 0, "No second test shortcut available");
                     // Moving onto the key the other service holds must fail with a message.
                     // Because the old id is kept until a registration succeeds, the original key
                     // must still dispatch exactly once.
-                    Check(!shortcut.TryConfigure(true, 7, second2, out var conflict) && conflict.Length > 0, "Conflicting shortcut accepted");
+                    Check(!shortcut.TryConfigure(true, 7, secondKey, out var conflict) && conflict.Length > 0, "Conflicting shortcut accepted");
                     shortcut.VerifyDispatch(); Check(dispatched == 1, "Original shortcut lost after conflict");
                     // Modifiers 0 have neither Ctrl nor Alt, and 0x7B is 123, above the F1-F11
                     // range, so Valid rejects both before any native call.

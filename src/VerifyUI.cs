@@ -271,12 +271,12 @@ internal static class VerifyUI
                 notch.Navigate(4);
                 notch.RenderSnapshot(Path.Combine(folder, "large-todo.png"));
                 notch.CheckLayout();
-                var battery2 = new BatteryBadge();
+                var badge = new BatteryBadge();
                 // Both updates pass the same power status and differ only in the last argument, so
                 // PercentageVisible must follow that argument alone.
                 var pwr = new Native.POWERSTATUS { BatteryFlag = 1, Percent = 82, AC = 1 };
-                battery2.Update(pwr, true, false); if (battery2.PercentageVisible) throw new Exception("Battery percentage off failed");
-                battery2.Update(pwr, true, true); if (!battery2.PercentageVisible) throw new Exception("Battery percentage on failed");
+                badge.Update(pwr, true, false); if (badge.PercentageVisible) throw new Exception("Battery percentage off failed");
+                badge.Update(pwr, true, true); if (!badge.PercentageVisible) throw new Exception("Battery percentage on failed");
                 lines.Add("PASS: battery icon and percentage are controlled independently.");
                 // Settings sections 0 to 9 are each opened, captured and closed in turn, so only
                 // one settings window exists at a time.
