@@ -301,12 +301,12 @@ namespace RalveTix
                 if(v != version || disposed) return;
                 var s = new System.Web.Script.Serialization.JavaScriptSerializer();
                 var d = s.Deserialize<Dictionary<string, object>>(j);
-                object p, q;
-                d.TryGetValue("plainLyrics", out p);
-                d.TryGetValue("syncedLyrics", out q);
-                PlainLyrics = p as string ?? "";
+                object plain, synced;
+                d.TryGetValue("plainLyrics", out plain);
+                d.TryGetValue("syncedLyrics", out synced);
+                PlainLyrics = plain as string ?? "";
                 // A new list replaces Lyrics instead of the old one being cleared in place.
-                Lyrics = ParseLrc(q as string ?? "");
+                Lyrics = ParseLrc(synced as string ?? "");
                 // Synced lyrics take priority over plain text, and plain text takes priority over
                 // the not-available message.
                 LyricsStatus = Lyrics.Count > 0 ? L.T("Lirik sinkron · LRCLIB", "Synced lyrics · LRCLIB") : PlainLyrics.Length > 0 ? L.T("Lirik · LRCLIB", "Lyrics · LRCLIB") : L.T("Lirik belum tersedia di LRCLIB", "Lyrics are not available on LRCLIB");

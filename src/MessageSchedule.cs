@@ -76,16 +76,16 @@ namespace RalveTix
             Transitioning = true; TimeSpan duration = TimeSpan.FromMilliseconds(380); IEasingFunction ease = p.TextPlayful ? (IEasingFunction)new BackEase { EasingMode = EasingMode.EaseOut, Amplitude = .35 } : new SineEase { EasingMode = EasingMode.EaseInOut };
             normal.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(active ? 0 : 1, TimeSpan.FromMilliseconds(active ? 170 : 300)) { EasingFunction = new SineEase { EasingMode = EasingMode.EaseInOut } });
             message.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(active ? 1 : 0, TimeSpan.FromMilliseconds(active ? 280 : 180)));
-            DoubleAnimation out1 = new DoubleAnimation(active ? -10 : 0, duration) { EasingFunction = ease };
+            DoubleAnimation normalSlide = new DoubleAnimation(active ? -10 : 0, duration) { EasingFunction = ease };
             // When entering, the normal layer rises to -10 while the message climbs from 16 to 0.
             // When leaving, the normal layer restarts at 12 and settles at 0 while the message
             // rises to -12.
-            if (!active) { normalShift.BeginAnimation(TranslateTransform.YProperty, null); normalShift.Y = 12; } normalShift.BeginAnimation(TranslateTransform.YProperty, out1);
+            if (!active) { normalShift.BeginAnimation(TranslateTransform.YProperty, null); normalShift.Y = 12; } normalShift.BeginAnimation(TranslateTransform.YProperty, normalSlide);
             if (active) { messageShift.BeginAnimation(TranslateTransform.YProperty, null); messageShift.Y = 16; }
-            DoubleAnimation in1 = new DoubleAnimation(active ? 0 : -12, duration) { EasingFunction = ease };
-            Timeline.SetDesiredFrameRate(in1, 60);
-            in1.Completed += delegate { if (token != version) return; Transitioning = false; if (!active) { message.Visibility = Visibility.Hidden; message.Configure(false, p.TextScrollSpeed, center: true); } };
-            messageShift.BeginAnimation(TranslateTransform.YProperty, in1);
+            DoubleAnimation messageSlide = new DoubleAnimation(active ? 0 : -12, duration) { EasingFunction = ease };
+            Timeline.SetDesiredFrameRate(messageSlide, 60);
+            messageSlide.Completed += delegate { if (token != version) return; Transitioning = false; if (!active) { message.Visibility = Visibility.Hidden; message.Configure(false, p.TextScrollSpeed, center: true); } };
+            messageShift.BeginAnimation(TranslateTransform.YProperty, messageSlide);
         }
     }
 }

@@ -325,10 +325,10 @@ namespace RalveTix
             // Overrides the default blink: eyes stay closed for 0.26 of every 1.35.
             if (motion == "blink") closed = time % 1.35 < .26;
             d.PushTransform(new TranslateTransform(x + xo, y + oy));
-            double zzz = motion == "sleep" ? 1 + Math.Sin(time * 1.5) * .025 : 1;
+            double breath = motion == "sleep" ? 1 + Math.Sin(time * 1.5) * .025 : 1;
             // Shapes are laid out for a size of 40, so size 24 scales them by 0.6, and the sleep
             // motion adds a slight breathing pulse of ±2.5%.
-            d.PushTransform(new ScaleTransform(size / 40 * sx * zzz, size / 40 * sy * zzz)); d.PushTransform(new RotateTransform(rot));
+            d.PushTransform(new ScaleTransform(size / 40 * sx * breath, size / 40 * sy * breath)); d.PushTransform(new RotateTransform(rot));
             // These colours apply to any pet not listed below.
             int body = 13154303, shade = 10652620;
             switch (pet)
@@ -357,9 +357,9 @@ namespace RalveTix
                 {
                     // The tail is drawn first so the body drawn later covers its base; the fox's
                     // tail uses its own colour instead of shade.
-                    PathGeometry fancy = new PathGeometry(); PathFigure curl = new PathFigure { StartPoint = new Point(10, 9) };
+                    PathGeometry tail = new PathGeometry(); PathFigure curl = new PathFigure { StartPoint = new Point(10, 9) };
                     curl.Segments.Add(new BezierSegment(new Point(25, 10), new Point(21, -6), new Point(17, -3), true));
-                    fancy.Figures.Add(curl); d.DrawGeometry(null, new Pen(ColorBrush(pet == "fox" ? 15174216 : shade), 6) { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round }, fancy);
+                    tail.Figures.Add(curl); d.DrawGeometry(null, new Pen(ColorBrush(pet == "fox" ? 15174216 : shade), 6) { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round }, tail);
                     if (pet == "raccoon") { Line(d, 3423570, 2, new Point(18, 5), new Point(22, 5)); Line(d, 3423570, 2, new Point(18, 0), new Point(22, 0)); }
                 }
                 if (pet == "dragon") { Path(d, shade, "M -8,5 L -23,-6 L -21,8 L -10,12 Z"); Path(d, shade, "M 8,5 L 23,-6 L 21,8 L 10,12 Z"); }
