@@ -371,8 +371,8 @@ namespace RalveTix
             // lines included, not the split array.
             Func<bool> save = () =>
             {
-                string[] saved = input.Text.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
-                if (saved.Length > 20)
+                string[] lines = input.Text.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
+                if (lines.Length > 20)
                 {
                     MessageBox.Show(L.T("Maksimal 20 pesan. Kurangi jumlah baris dahulu.", "Use up to 20 messages. Remove some lines first."), "RalveTix");
                     return false;
